@@ -141,7 +141,7 @@ namespace Meltavik
             }
         }
 
-        static GUIStyle Make(int size, FontStyle style, Color col, bool display = false)
+        public static GUIStyle Make(int size, FontStyle style, Color col, bool display = false)
         {
             LoadFonts();
             GUIStyle s = new GUIStyle(GUI.skin.label);
@@ -157,7 +157,7 @@ namespace Meltavik
             return s;
         }
 
-        static GUIStyle Clone(GUIStyle src, TextAnchor anchor)
+        public static GUIStyle Clone(GUIStyle src, TextAnchor anchor)
         {
             GUIStyle s = new GUIStyle(src);
             s.alignment = anchor;
@@ -360,10 +360,11 @@ namespace Meltavik
         void Update()
         {
             RunManager rm = RunManager.I;
+            if (!_qaViewApplied) { _qaViewApplied = true; Enum.TryParse(QaStartView, true, out _view); }
             ForgeOpen = _view == HangarView.Forge && (rm == null || rm.State == RunState.Hangar);
         }
 
-        static bool _qaViewApplied;
+        bool _qaViewApplied;
 
         void OnGUI()
         {

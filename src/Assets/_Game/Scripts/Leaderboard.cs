@@ -98,7 +98,7 @@ namespace Meltavik
         public static bool Posting { get { return _posting; } }
 
         // record = the run the caller built itself; falls back to the last telemetry record
-        public static void Post(MonoBehaviour host, RunManager rm, string name, Action<LbPostResult> done, RunRecord record = null)
+        public static void Post(MonoBehaviour host, RunManager rm, string name, Action<LbPostResult> done = null, RunRecord record = null)
         {
             if (host == null || rm == null || _posting) return;
             var rec = record != null ? record : RunTelemetry.LastRecord;
