@@ -170,7 +170,7 @@ public static class Mathf {
 // Xorshift128 as in Unity; restoring a saved Random.State replays a sequence.
 public static class Random {
     [Serializable] public struct State { internal uint a, b, c, d; }
-    static State s = Seed(0);
+    static State s = Seed(Environment.TickCount);
     static State Seed(int seed) { State n; n.a = (uint)seed; n.b = n.a * 1812433253u + 1; n.c = n.b * 1812433253u + 1; n.d = n.c * 1812433253u + 1; return n; }
     public static void InitState(int seed) => s = Seed(seed);
     public static State state { get => s; set => s = value; }

@@ -61,19 +61,32 @@ namespace Meltavik.Tests
         }
 
         [Fact]
-        public void FlowLeadsWalkersToTheTarget()
+        public void ShipBoltsStopAtPillars()
         {
-            ArenaGrid g = ArenaBuilder.Build(0);
-            g.RebuildFlow(g.PadSpawn);
-            Vector2Int far = g.SpawnCells.OrderByDescending(c => g.PathCells(g.Center(c.x, c.y))).First();
-            Vector3 pos = g.Center(far.x, far.y);
-            int before = g.PathCells(pos);
-            for (int s = 0; s < 2000 && g.PathCells(pos) > 0; s++)
+            World.Start();
+            RunManager rm = World.ToughRun();
+            PlayerController.I.enabled = false;
+            ArenaGrid g = GameBootstrap.I.Grid;
+            int pi = -1, pj = -1;
+            for (int j = 0; j < 36 && pi < 0; j++)
             {
-                pos = g.Move(pos, g.FlowDir(pos) * 0.2f, 0.5f);
+                for (int i = 2; i < 34 && pi < 0; i++)
+                {
+                    if (g.Pillar(i, j) && g.Walkable(i - 2, j) && g.Walkable(i + 2, j))
+                    {
+                        pi = i;
+                        pj = j;
+                    }
+                }
             }
-            Assert.True(before > 9);
-            Assert.Equal(0, g.PathCells(pos));
+            Enemy behind = rm.Spawn(Enemy.Kind.Brute, g.Center(pi + 2, pj));
+            behind.enabled = false;
+            Bolt.Fire(g.Center(pi - 2, pj), Vector3.right, 26f, 50f, false, false);
+            Headless.Run(0.5f);
+            Assert.Equal(85f, behind.Hp);
+            Bolt.Fire(g.Center(pi + 2, pj) + Vector3.back * 3f, Vector3.forward, 26f, 50f, false, false);
+            Headless.Run(0.5f);
+            Assert.Equal(35f, behind.Hp);
         }
     }
 }

@@ -160,6 +160,33 @@ namespace Meltavik.Tests
         }
 
         [Fact]
+        public void SpawnerBringsMoreKindsInClearOfTheShip()
+        {
+            World.Start();
+            RunManager rm = World.ToughRun();
+            var seen = new System.Collections.Generic.HashSet<Enemy>();
+            var kinds = new System.Collections.Generic.HashSet<Enemy.Kind>();
+            for (int f = 0; f < 60 * 40; f++)
+            {
+                Headless.Frame();
+                foreach (Enemy e in rm.Enemies)
+                {
+                    if (seen.Add(e))
+                    {
+                        kinds.Add(e.kind);
+                        Assert.True(GameBootstrap.Flat(e.transform.position, PlayerController.I.transform.position) >= 5f);
+                    }
+                }
+                if (f == 60 * 8)
+                {
+                    Assert.Equal(new[] { Enemy.Kind.Chaser }, kinds);
+                    rm.Chaos = 60f;
+                }
+            }
+            Assert.True(kinds.Count >= 4);
+        }
+
+        [Fact]
         public void ChaosRisesToTheBreachAndTheWardenComes()
         {
             World.Start();

@@ -10,7 +10,7 @@ namespace Meltavik
         // per kind: hull, speed, damage a hit, body size, salvage dropped
         static readonly float[,] Stats =
         {
-            { 18f, 5.4f, 6f, 0.8f, 1f },
+            { 16f, 5f, 3f, 0.8f, 1f },
             { 85f, 2.4f, 15f, 1.6f, 6f },
             { 30f, 3.6f, 8f, 1.0f, 3f },
             { 24f, 4.6f, 28f, 0.9f, 2f },
@@ -121,7 +121,7 @@ namespace Meltavik
             transform.position = grid.Move(pos, toward * speed * dt, Radius);
             if (kind != Kind.Bomber && _hitIn <= 0f && dist < Radius + PlayerController.Radius + 0.3f)
             {
-                _hitIn = 0.8f;
+                _hitIn = 1f;
                 p.Hurt(_damage);
             }
         }

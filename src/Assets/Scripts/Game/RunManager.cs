@@ -20,7 +20,6 @@ namespace Meltavik
     {
         public const float Breach = 80f;
         const float ChaosPerSecond = Breach / 240f;   // the breach comes four minutes in
-        const int MaxEnemies = 70;
 
         public static RunManager I;
         // set by REDEPLOY: the next world starts its run without stopping in the hangar
@@ -77,7 +76,7 @@ namespace Meltavik
                 return;
             }
             State = RunState.Running;
-            _spawnIn = 2.5f;
+            _spawnIn = 3f;
             Meta.ApplyTree(PlayerController.I, this);
             Trace.Log("RUN begin layout=" + GameBootstrap.I.Grid.Name + " hull=" + PlayerController.I.MaxHp + " retain=" + DeathRetain);
         }
@@ -128,7 +127,7 @@ namespace Meltavik
             _spawnIn -= dt;
             if (_spawnIn <= 0f)
             {
-                _spawnIn = Mathf.Lerp(2.4f, 0.7f, Chaos / Breach);
+                _spawnIn = Mathf.Lerp(3.6f, 0.8f, Chaos / Breach);
                 SpawnWave(grid, player);
             }
 
@@ -141,14 +140,15 @@ namespace Meltavik
         // more kinds join as chaos rises; chasers always come in packs
         void SpawnWave(ArenaGrid grid, Vector3 player)
         {
-            if (Enemies.Count >= MaxEnemies)
+            // the swarm's ceiling rises with chaos: a fresh deck is never buried
+            if (Enemies.Count >= 12 + Mathf.RoundToInt(58f * Chaos / Breach))
             {
                 return;
             }
             Vector3 at = grid.PickSpawn(player, 9, 40);
             int kinds = Chaos < 8f ? 1 : Chaos < 18f ? 2 : Chaos < 30f ? 3 : Chaos < 45f ? 4 : 5;
             Enemy.Kind kind = (Enemy.Kind)UnityEngine.Random.Range(0, kinds);
-            int count = kind == Enemy.Kind.Chaser ? UnityEngine.Random.Range(3, 6) : 1;
+            int count = kind == Enemy.Kind.Chaser ? UnityEngine.Random.Range(2, 4 + Mathf.FloorToInt(Chaos / 20f)) : 1;
             for (int n = 0; n < count; n++)
             {
                 Vector3 off = new Vector3(UnityEngine.Random.Range(-1.2f, 1.2f), 0f, UnityEngine.Random.Range(-1.2f, 1.2f));
