@@ -107,6 +107,41 @@ namespace Meltavik.Tests
         }
 
         [Fact]
+        public void VolleyPiercesAndWakeBurnsInPlay()
+        {
+            World.Start(("vf_tree_1_1", 1), ("vf_tree_1_2", 1), ("vf_tree_1_3", 1), ("vf_tree_1_4", 1),
+                ("vf_tree_2_1", 1), ("vf_tree_2_2", 1), ("vf_tree_2_3", 1), ("vf_tree_2_4", 1));
+            RunManager rm = World.ToughRun();
+            PlayerController p = PlayerController.I;
+            Assert.True(p.Volley && p.HasWake);
+            p.CritChance = 0f;
+            Vector3 at = p.transform.position;
+
+            // every fifth bolt passes the first brute and reaches the one behind it
+            Enemy front = rm.Spawn(Enemy.Kind.Brute, at + Vector3.right * 4f);
+            Enemy back = rm.Spawn(Enemy.Kind.Brute, at + Vector3.right * 7f);
+            front.enabled = back.enabled = false;
+            front.Hp = 1e6f;
+            Vector3 sp = GameBootstrap.I.Cam.WorldToScreenPoint(at + Vector3.right * 10f);
+            Headless.MouseMove(sp.x, Screen.height - sp.y);
+            Headless.Run(0.9f);
+            Assert.Equal(85f, back.Hp);
+            Headless.Run(0.6f);
+            Assert.True(back.Hp < 85f);
+
+            // a dash through a brute leaves a trail that burns it
+            p.FireRate = 0.01f;
+            Headless.Run(3f);
+            Enemy burnt = rm.Spawn(Enemy.Kind.Brute, at + Vector3.left * 3f);
+            burnt.enabled = false;
+            Headless.KeyDown(KeyCode.A);
+            World.Press(KeyCode.Space);
+            Headless.KeyUp(KeyCode.A);
+            Headless.Run(0.5f);
+            Assert.True(burnt.Hp < 85f);
+        }
+
+        [Fact]
         public void LevelUpOfferTakenByKeyAfterTheGuard()
         {
             World.Start();
