@@ -360,7 +360,11 @@ namespace Meltavik
         void Update()
         {
             RunManager rm = RunManager.I;
-            if (!_qaViewApplied) { _qaViewApplied = true; Enum.TryParse(QaStartView, true, out _view); }
+            if (!_qaViewApplied)
+            {
+                _qaViewApplied = true;
+                Enum.TryParse(QaStartView, true, out _view);
+            }
             ForgeOpen = _view == HangarView.Forge && (rm == null || rm.State == RunState.Hangar);
         }
 
