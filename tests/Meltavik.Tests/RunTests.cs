@@ -209,7 +209,7 @@ namespace Meltavik.Tests
                     if (seen.Add(e))
                     {
                         kinds.Add(e.kind);
-                        Assert.True(GameBootstrap.Flat(e.transform.position, PlayerController.I.transform.position) >= 5f);
+                        Assert.True(ArenaGrid.Dist(e.transform.position, PlayerController.I.transform.position) >= 5f);
                     }
                 }
                 if (f == 60 * 8)

@@ -123,13 +123,15 @@ namespace Meltavik
             return Flat(goal - pos);
         }
 
-        static Vector3 Flat(Vector3 v)
+        // the flat direction of v, or zero
+        public static Vector3 Flat(Vector3 v)
         {
             v.y = 0f;
             return v.sqrMagnitude > 1e-8f ? v.normalized : Vector3.zero;
         }
 
-        static float Dist(Vector3 a, Vector3 b)
+        // distance on the deck, height aside
+        public static float Dist(Vector3 a, Vector3 b)
         {
             float dx = a.x - b.x, dz = a.z - b.z;
             return Mathf.Sqrt(dx * dx + dz * dz);

@@ -55,7 +55,7 @@ namespace Meltavik
             if (_hostile)
             {
                 PlayerController p = PlayerController.I;
-                if (p != null && GameBootstrap.Flat(b, p.transform.position) < PlayerController.Radius + 0.2f)
+                if (p != null && ArenaGrid.Dist(b, p.transform.position) < PlayerController.Radius + 0.2f)
                 {
                     p.Hurt(_damage);
                     Destroy(gameObject);
@@ -64,7 +64,7 @@ namespace Meltavik
             }
             foreach (Enemy e in rm.Enemies.ToArray())
             {
-                if (_hit.Contains(e) || GameBootstrap.Flat(b, e.transform.position) > e.Radius + 0.25f)
+                if (_hit.Contains(e) || ArenaGrid.Dist(b, e.transform.position) > e.Radius + 0.25f)
                 {
                     continue;
                 }
@@ -85,7 +85,7 @@ namespace Meltavik
             float bestD = 14f;
             foreach (Enemy e in rm.Enemies)
             {
-                float d = GameBootstrap.Flat(transform.position, e.transform.position);
+                float d = ArenaGrid.Dist(transform.position, e.transform.position);
                 if (d < bestD && !_hit.Contains(e))
                 {
                     best = e;

@@ -67,8 +67,8 @@ namespace Meltavik
             float dt = Time.deltaTime;
             ArenaGrid grid = GameBootstrap.I.Grid;
             Vector3 pos = transform.position, target = p.transform.position;
-            float dist = GameBootstrap.Flat(pos, target);
-            Vector3 toward = grid.LineOfSight(pos, target) ? Flat(target - pos) : grid.FlowDir(pos);
+            float dist = ArenaGrid.Dist(pos, target);
+            Vector3 toward = grid.LineOfSight(pos, target) ? ArenaGrid.Flat(target - pos) : grid.FlowDir(pos);
             float speed = _speed;
             _hitIn -= dt;
             _trickIn -= dt;
@@ -81,7 +81,7 @@ namespace Meltavik
                     if (_trickIn <= 0f && dist < 18f)
                     {
                         _trickIn = 2.2f;
-                        Bolt.Fire(pos, Flat(target - pos), 7f, _damage, true, false);
+                        Bolt.Fire(pos, ArenaGrid.Flat(target - pos), 7f, _damage, true, false);
                     }
                     break;
                 case Kind.Bomber:
@@ -139,7 +139,7 @@ namespace Meltavik
                 if (_windup < 0f)
                 {
                     _trickIn = 3.5f;
-                    if (GameBootstrap.Flat(pos, PlayerController.I.transform.position) < 5f)
+                    if (ArenaGrid.Dist(pos, PlayerController.I.transform.position) < 5f)
                     {
                         PlayerController.I.Hurt(_damage);
                     }
@@ -187,13 +187,13 @@ namespace Meltavik
         {
             Remove();
             Vector3 pos = transform.position;
-            if (GameBootstrap.Flat(pos, PlayerController.I.transform.position) < 3.2f)
+            if (ArenaGrid.Dist(pos, PlayerController.I.transform.position) < 3.2f)
             {
                 PlayerController.I.Hurt(_damage);
             }
             foreach (Enemy e in RunManager.I.Enemies.ToArray())
             {
-                if (e.kind == Kind.Bomber && !e._gone && GameBootstrap.Flat(pos, e.transform.position) < 3.2f)
+                if (e.kind == Kind.Bomber && !e._gone && ArenaGrid.Dist(pos, e.transform.position) < 3.2f)
                 {
                     e.Detonate();
                 }
@@ -205,12 +205,6 @@ namespace Meltavik
             _gone = true;
             RunManager.I.Enemies.Remove(this);
             Destroy(gameObject);
-        }
-
-        static Vector3 Flat(Vector3 v)
-        {
-            v.y = 0f;
-            return v.normalized;
         }
     }
 }

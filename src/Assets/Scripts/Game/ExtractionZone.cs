@@ -40,7 +40,7 @@ namespace Meltavik
                 }
             }
             WindowSoon = !WindowOpen && UntilNext <= Soon;
-            PlayerInside = GameBootstrap.Flat(p.transform.position, transform.position) <= Radius;
+            PlayerInside = ArenaGrid.Dist(p.transform.position, transform.position) <= Radius;
 
             // letting go, stepping off or the window shutting drains it again
             if (WindowOpen && PlayerInside && Input.GetKey(KeyCode.E))

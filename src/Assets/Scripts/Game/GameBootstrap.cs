@@ -147,11 +147,5 @@ namespace Meltavik
             }
             return m;
         }
-
-        public static float Flat(Vector3 a, Vector3 b)
-        {
-            float dx = a.x - b.x, dz = a.z - b.z;
-            return Mathf.Sqrt(dx * dx + dz * dz);
-        }
     }
 }

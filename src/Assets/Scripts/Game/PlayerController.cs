@@ -163,7 +163,7 @@ namespace Meltavik
                 }
                 foreach (Enemy e in RunManager.I.Enemies.ToArray())
                 {
-                    if (GameBootstrap.Flat(e.transform.position, _wake[w]) < e.Radius + 0.8f)
+                    if (ArenaGrid.Dist(e.transform.position, _wake[w]) < e.Radius + 0.8f)
                     {
                         e.Hurt(WakeDps * dt);
                     }
