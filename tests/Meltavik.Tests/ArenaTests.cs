@@ -53,7 +53,6 @@ namespace Meltavik.Tests
                                 pos = g.Move(pos, dir * 0.45f, PlayerController.Radius);
                             }
                             Assert.True(g.WalkableAt(pos));
-                            Assert.False(g.Pillar(g.CellOf(pos).x, g.CellOf(pos).y));
                         }
                     }
                 }

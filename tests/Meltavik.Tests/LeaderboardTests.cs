@@ -122,7 +122,7 @@ namespace Meltavik.Tests
             Headless.Run(0.1f);
             World.Click("POST TO LEADERBOARD");
             Assert.True(World.Shows("nothing here is banked, so nothing is posted"));
-            Assert.False(Leaderboard.Posting);
+            Assert.Null(Leaderboard.PostNote);
 
             Start();
             AnalyticsClient.ApiBaseUrl = "http://127.0.0.1:1";
