@@ -92,6 +92,12 @@ public static class GUI {
     internal static void Clear() { depth = 0; color = Color.white; matrix = Matrix4x4.identity; skin = new(); focus = nextName = null; Event.current = null; }
 }
 
+public static class GUIUtility {
+    // Nonzero while a text field has the keyboard.
+    public static int keyboardControl => GUI.focus == null ? 0 : 1;
+    public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => GUI.matrix.inverse.MultiplyPoint3x4(screenPoint);
+}
+
 public static class Input {
     // Keys and buttons (KeyCode.Mouse0 + button) held, pressed and released this frame.
     internal static readonly HashSet<int> held = new(), down = new(), up = new();

@@ -79,7 +79,15 @@ public static class Headless {
     public static void KeyDown(KeyCode k) => Q(EventType.KeyDown, k: k);
     public static void KeyUp(KeyCode k) => Q(EventType.KeyUp, k: k);
     public static void Tap(KeyCode k) { KeyDown(k); KeyUp(k); }
-    public static void Type(string text) { foreach (char c in text) Q(EventType.KeyDown, c: c); }
+    // Each character also presses and releases its key (letters, digits, space), as a keyboard does.
+    public static void Type(string text) {
+        foreach (char c in text) {
+            char l = char.ToLowerInvariant(c); KeyCode k = l is >= 'a' and <= 'z' or >= '0' and <= '9' or ' ' ? (KeyCode)l : KeyCode.None;
+            if (k != KeyCode.None) KeyDown(k);
+            Q(EventType.KeyDown, c: c);
+            if (k != KeyCode.None) KeyUp(k);
+        }
+    }
 }
 
 public static class Time {

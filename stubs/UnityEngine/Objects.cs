@@ -17,6 +17,7 @@ public class Object {
     public override int GetHashCode() => base.GetHashCode();
     // Takes effect at the end of the frame.
     public static void Destroy(Object obj) { if (obj) World.doomed.Add(obj); }
+    public static void DestroyImmediate(Object obj) { if (obj) World.Kill(obj); }
     public static void DontDestroyOnLoad(Object target) { var go = target as GameObject ?? (target as Component)?.gameObject; if (go) go.transform.Root().gameObject.keep = true; }
 }
 

@@ -99,6 +99,15 @@ namespace Meltavik.Tests
             Assert.True(World.Shows("AUDIO MUTED   [M]"));
             World.Press(KeyCode.M);
             Assert.False(World.Shows("AUDIO MUTED"));
+
+            // an M typed into the report pane is a letter, not the mute key
+            World.Press(KeyCode.F8);
+            Rect field = System.Linq.Enumerable.Last(Headless.Screen, d => d.field).rect;
+            Headless.Click(field.center.x, field.center.y);
+            Headless.Run(0.05f);
+            Headless.Type("Mines");
+            Headless.Run(0.05f);
+            Assert.False(SoundManager.Muted);
         }
 
         [Fact]

@@ -17,6 +17,16 @@ namespace Meltavik.Tests
             {
                 Assert.True(World.Shows(s), s);
             }
+
+            // on a larger screen the HUD is magnified, and the hull bar still rides over the ship
+            Headless.SetScreen(2560, 1440);
+            p.Overclock = true;
+            p.Hp = 10f;
+            Headless.Frame();
+            Vector3 sp = GameBootstrap.I.Cam.WorldToScreenPoint(p.transform.position + Vector3.up * 1.75f);
+            Rect oc = World.At("OVERCLOCK " + p.CurrentRate.ToString("0.0") + "/s");
+            Assert.InRange(oc.center.x, sp.x - 10f, sp.x + 10f);
+            Assert.InRange(oc.yMax, Screen.height - sp.y - 80f, Screen.height - sp.y);
         }
 
         [Fact]

@@ -31,6 +31,7 @@ namespace Meltavik.Tests
             RunManager.AutoDeploy = false;
             RunTelemetry.LastRecord = null;
             GameHUD.QaStartView = null;
+            UiState.Blocking = false;
             AnalyticsClient.QaSuppressesUpload = false;
             AnalyticsClient.ApiBaseUrl = "http://127.0.0.1:1";
             Relaunch();

@@ -197,9 +197,9 @@ namespace Meltavik
                 Trace.Log("PORTRAIT dump " + path);
             }
 
-            if (dotUp != null) Destroy(dotUp);
-            if (dotDown != null) Destroy(dotDown);
-            Destroy(root);
+            if (dotUp != null) DestroyImmediate(dotUp);
+            if (dotDown != null) DestroyImmediate(dotDown);
+            DestroyImmediate(root);
         }
 
         GameObject Marker(Vector3 pos)

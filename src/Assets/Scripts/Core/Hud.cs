@@ -523,8 +523,9 @@ namespace Meltavik
 
             float w = 104f;
             float h = 8f;
-            float x = sp.x - w * 0.5f;
-            float y = _vh - sp.y - 30f;
+            Vector2 gp = GUIUtility.ScreenToGUIPoint(new Vector2(sp.x, Screen.height - sp.y));
+            float x = gp.x - w * 0.5f;
+            float y = gp.y - 30f;
             if (x < -w || x > _vw || y < 0f || y > _vh)
             {
                 return;
@@ -1201,7 +1202,7 @@ namespace Meltavik
                 empty.normal.textColor = new Color(Dim.r, Dim.g, Dim.b, 0.9f);
                 string msg = Leaderboard.Loaded
                     ? "extract with salvage and post your name on the summary screen"
-                    : "the board is not reachable right now";
+                    : Leaderboard.Unavailable != null ? "the board is not reachable right now" : "";
                 GUI.Label(new Rect(area.x, area.y + 28f * k, area.width, 20f * k), msg, empty);
                 return;
             }

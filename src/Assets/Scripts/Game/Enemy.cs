@@ -26,6 +26,8 @@ namespace Meltavik
         {
             PrimitiveType.Cube, PrimitiveType.Cube, PrimitiveType.Sphere, PrimitiveType.Sphere, PrimitiveType.Cylinder, PrimitiveType.Cube
         };
+        // one body material a kind, made on first use and shared by all its foes
+        static readonly Material[] Mats = new Material[6];
 
         public Kind kind;
         public float Hp, Radius;
@@ -40,7 +42,11 @@ namespace Meltavik
             GameObject root = new GameObject(kind.ToString());
             root.transform.SetParent(parent, false);
             root.transform.position = pos;
-            GameBootstrap.Block("Body", Shape[k], root.transform, pos + Vector3.up * size * 0.5f, Vector3.one * size, GameBootstrap.MakeMat(Tint[k], 0.6f, 0.3f, 0.5f));
+            if (Mats[k] == null)
+            {
+                Mats[k] = GameBootstrap.MakeMat(Tint[k], 0.6f, 0.3f, 0.5f);
+            }
+            GameBootstrap.Block("Body", Shape[k], root.transform, pos + Vector3.up * size * 0.5f, Vector3.one * size, Mats[k]);
             GlowSprite.Attach(root.transform, Vector3.up * size * 0.5f, Tint[k], size * 1.8f, 0.5f);
             Enemy e = root.AddComponent<Enemy>();
             e.kind = kind;

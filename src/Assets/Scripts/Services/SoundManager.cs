@@ -26,7 +26,7 @@ namespace Meltavik
 
         void Update()
         {
-            if (Input.GetKeyDown(KeyCode.M))
+            if (Input.GetKeyDown(KeyCode.M) && GUIUtility.keyboardControl == 0)
             {
                 Muted = !Muted;
                 Trace.Log("AUDIO muted=" + Muted);
