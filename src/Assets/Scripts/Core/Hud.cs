@@ -936,10 +936,10 @@ namespace Meltavik
                 for (int y = 0; y < 128; y++)
                 {
                     float f = y / 127f;
-                    Color base_ = Color.Lerp(
+                    Color shade = Color.Lerp(
                         new Color(0.020f, 0.055f, 0.070f, 1f),
                         new Color(0.008f, 0.012f, 0.020f, 1f), f);
-                    _bgTex.SetPixel(0, y, base_);
+                    _bgTex.SetPixel(0, y, shade);
                 }
                 _bgTex.Apply();
             }
@@ -1029,8 +1029,8 @@ namespace Meltavik
             cta.fontSize = Mathf.RoundToInt(20f * k);
             cta.normal.textColor = hover ? UnityEngine.Color.white : new Color(0.90f, 1.00f, 1.00f, 1f);
             // The label is measured and placed in the vertical middle of the rect.
-            float tw = Measure(cta, "DEPLOY", rr.width);
-            GUI.Label(new Rect(rr.x, rr.y + (rr.height - tw) * 0.5f, rr.width, tw), "DEPLOY", cta);
+            float lh = Measure(cta, "DEPLOY", rr.width);
+            GUI.Label(new Rect(rr.x, rr.y + (rr.height - lh) * 0.5f, rr.width, lh), "DEPLOY", cta);
             if (Clicked(r))
             {
                 SoundManager.PlayDeploy();
@@ -1051,8 +1051,8 @@ namespace Meltavik
             st.fontSize = Mathf.RoundToInt(11f * k);
             st.normal.textColor = hover ? Text : Dim;
             st.font = _display != null ? _display : st.font;
-            float tw = Measure(st, "< HANGAR", r.width);
-            GUI.Label(new Rect(r.x, r.y + (r.height - tw) * 0.5f, r.width, tw), "< HANGAR", st);
+            float lh = Measure(st, "< HANGAR", r.width);
+            GUI.Label(new Rect(r.x, r.y + (r.height - lh) * 0.5f, r.width, lh), "< HANGAR", st);
             if (Clicked(r))
             {
                 if (Event.current != null)
@@ -1096,17 +1096,17 @@ namespace Meltavik
             for (int i = 0; i < 3; i++)
             {
                 Rect c = g.Console[i];
-                bool hole = Hovering(c);
+                bool hover = Hovering(c);
                 Color tc = tint[i];
-                Fill(c, hole
+                Fill(c, hover
                     ? new Color(0.07f, 0.105f, 0.135f, 0.97f)
                     : new Color(0.038f, 0.052f, 0.07f, 0.97f));
-                Bordered(c, hole ? UnityEngine.Color.white : new Color(tc.r, tc.g, tc.b, 0.38f),
-                    hole ? 2f : 1f);
+                Bordered(c, hover ? UnityEngine.Color.white : new Color(tc.r, tc.g, tc.b, 0.38f),
+                    hover ? 2f : 1f);
                 // The colour band says "this one" at a glance, before a
                 // player has read either word.
                 Fill(new Rect(c.x, c.y, c.width, 2f * k),
-                    new Color(tc.r, tc.g, tc.b, hole ? 1f : 0.75f));
+                    new Color(tc.r, tc.g, tc.b, hover ? 1f : 0.75f));
 
                 Kicker(new Rect(c.x + 20f * k, c.y + 18f * k, c.width - 40f * k, 16f * k),
                     ConsoleKickers[i], new Color(tc.r, tc.g, tc.b, 0.9f), k);
@@ -1115,12 +1115,12 @@ namespace Meltavik
                 num.fontSize = Mathf.RoundToInt(10f * k);
                 num.normal.textColor = Dim;
                 num.font = _display != null ? _display : num.font;
-                string fi = i == 1
+                string figure = i == 1
                     ? Meta.OwnedCount() + " TIERS"
                     : i == 0 ? Meta.OwnedCount() + " / " + (Meta.Branches.Length * 4)
                     : "6 CONTACTS";
                 DrawText(new Rect(c.x + 20f * k, c.y + 18f * k, c.width - 40f * k, 16f * k),
-                    fi, num);
+                    figure, num);
 
                 GUIStyle nm = Clone(_mid, TextAnchor.UpperLeft);
                 nm.fontSize = Mathf.RoundToInt(26f * k);
@@ -1482,27 +1482,27 @@ namespace Meltavik
                 for (int tier = 1; tier <= 4; tier++)
                 {
                     TreeNode node = Meta.Node(b, tier);
-                    bool owned_ = Meta.Owned(b, tier);
+                    bool bought = Meta.Owned(b, tier);
 
                     GUIStyle nm = Clone(_label, TextAnchor.UpperLeft);
                     nm.fontSize = Mathf.RoundToInt(13f * k);
-                    nm.normal.textColor = owned_ ? Text : new Color(Dim.r, Dim.g, Dim.b, 0.55f);
+                    nm.normal.textColor = bought ? Text : new Color(Dim.r, Dim.g, Dim.b, 0.55f);
                     float nh = Measure(nm, node.Name, card.width - 32f * k);
 
                     GUIStyle ds = Clone(_small, TextAnchor.UpperLeft);
                     ds.fontSize = Mathf.RoundToInt(11f * k);
                     ds.wordWrap = true;
-                    ds.normal.textColor = owned_ ? Dim : new Color(Dim.r, Dim.g, Dim.b, 0.4f);
-                    float dh = Measure(ds, owned_ ? node.Desc : "not yet bought", card.width - 32f * k);
+                    ds.normal.textColor = bought ? Dim : new Color(Dim.r, Dim.g, Dim.b, 0.4f);
+                    float dh = Measure(ds, bought ? node.Desc : "not yet bought", card.width - 32f * k);
 
                     if (ty + nh + dh + 16f * k > card.yMax - 10f * k)
                     {
                         break;
                     }
 
-                    DrawText(new Rect(card.x + 16f * k, ty, card.width - 32f * k, nh), (owned_ ? "" : "· ") + node.Name, nm);
+                    DrawText(new Rect(card.x + 16f * k, ty, card.width - 32f * k, nh), (bought ? "" : "· ") + node.Name, nm);
                     DrawText(new Rect(card.x + 16f * k, ty + nh, card.width - 32f * k, dh),
-                        owned_ ? node.Desc : "not yet bought", ds);
+                        bought ? node.Desc : "not yet bought", ds);
                     ty += nh + dh + 12f * k;
                 }
             }
@@ -1548,14 +1548,14 @@ namespace Meltavik
                 float pw = Mathf.Max(64f, Mathf.Min(rh - 26f * k, cw * 0.34f));
                 Rect port = new Rect(r.x + 14f * k, r.y + (r.height - pw) * 0.5f, pw, pw);
                 Fill(port, new Color(0.018f, 0.026f, 0.036f, 1f));
-                Texture port_ = pack != null
+                Texture portrait = pack != null
                     ? pack.Tex(CodexPortraits.Kinds[i])
                     : null;
-                if (port_ != null)
+                if (portrait != null)
                 {
                     GUI.color = new Color(1f, 1f, 1f, 0.98f);
                     GUI.DrawTexture(new Rect(port.x + 1f, port.y + 1f, port.width - 2f, port.height - 2f),
-                        port_, ScaleMode.ScaleAndCrop, false);
+                        portrait, ScaleMode.ScaleAndCrop, false);
                     GUI.color = UnityEngine.Color.white;
                 }
                 else
@@ -1569,12 +1569,12 @@ namespace Meltavik
                 Bordered(port, new Color(tint.r, tint.g, tint.b, 0.42f), 1f);
 
                 float tx = port.xMax + 16f * k;
-                float tw_ = r.xMax - tx - 14f * k;
+                float textW = r.xMax - tx - 14f * k;
                 GUIStyle tt = Clone(_label, TextAnchor.UpperLeft);
                 tt.fontSize = Mathf.RoundToInt(16f * k);
                 tt.normal.textColor = UnityEngine.Color.Lerp(UnityEngine.Color.white, tint, 0.18f);
-                float th = Measure(tt, CodexEntries[i, 1], tw_);
-                DrawText(new Rect(tx, r.y + 12f * k, tw_, th), CodexEntries[i, 1], tt);
+                float th = Measure(tt, CodexEntries[i, 1], textW);
+                DrawText(new Rect(tx, r.y + 12f * k, textW, th), CodexEntries[i, 1], tt);
 
                 GUIStyle no = Clone(_tiny, TextAnchor.UpperRight);
                 no.fontSize = Mathf.RoundToInt(10f * k);
@@ -1588,9 +1588,9 @@ namespace Meltavik
                 gt.fontSize = Mathf.RoundToInt(11.5f * k);
                 gt.wordWrap = true;
                 gt.normal.textColor = Dim;
-                float gh = Mathf.Min(Measure(gt, CodexEntries[i, 2], tw_),
+                float gh = Mathf.Min(Measure(gt, CodexEntries[i, 2], textW),
                     r.yMax - (r.y + 12f * k + th + 4f * k) - 8f * k);
-                GUI.Label(new Rect(tx, r.y + 12f * k + th + 4f * k, tw_, gh),
+                GUI.Label(new Rect(tx, r.y + 12f * k + th + 4f * k, textW, gh),
                     CodexEntries[i, 2], gt);
             }
 
