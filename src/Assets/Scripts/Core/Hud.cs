@@ -1024,10 +1024,10 @@ namespace Meltavik
                 : r;
             Color prim = new Color(Cyan.r, Cyan.g, Cyan.b);
             Fill(rr, hover ? new Color(0.13f, 0.30f, 0.33f, 0.92f) : new Color(0.06f, 0.16f, 0.19f, 0.85f));
-            Bordered(rr, hover ? UnityEngine.Color.white : new Color(prim.r, prim.g, prim.b, 0.7f), hover ? 2f : 1f);
+            Bordered(rr, hover ? Color.white : new Color(prim.r, prim.g, prim.b, 0.7f), hover ? 2f : 1f);
             GUIStyle cta = Clone(_label, TextAnchor.MiddleCenter);
             cta.fontSize = Mathf.RoundToInt(20f * k);
-            cta.normal.textColor = hover ? UnityEngine.Color.white : new Color(0.90f, 1.00f, 1.00f, 1f);
+            cta.normal.textColor = hover ? Color.white : new Color(0.90f, 1.00f, 1.00f, 1f);
             // The label is measured and placed in the vertical middle of the rect.
             float lh = Measure(cta, "DEPLOY", rr.width);
             GUI.Label(new Rect(rr.x, rr.y + (rr.height - lh) * 0.5f, rr.width, lh), "DEPLOY", cta);
@@ -1101,7 +1101,7 @@ namespace Meltavik
                 Fill(c, hover
                     ? new Color(0.07f, 0.105f, 0.135f, 0.97f)
                     : new Color(0.038f, 0.052f, 0.07f, 0.97f));
-                Bordered(c, hover ? UnityEngine.Color.white : new Color(tc.r, tc.g, tc.b, 0.38f),
+                Bordered(c, hover ? Color.white : new Color(tc.r, tc.g, tc.b, 0.38f),
                     hover ? 2f : 1f);
                 // The colour band says "this one" at a glance, before a
                 // player has read either word.
@@ -1147,7 +1147,7 @@ namespace Meltavik
                 for (int s = 0; s < segs; s++)
                 {
                     Fill(new Rect(bar.x + s * (segw + gap), bar.y, segw, bar.height),
-                        s < lit ? new Color(tc.r, tc.g, tc.b, 0.9f) : new UnityEngine.Color(1f, 1f, 1f, 0.10f));
+                        s < lit ? new Color(tc.r, tc.g, tc.b, 0.9f) : new Color(1f, 1f, 1f, 0.10f));
                 }
 
                 if (Clicked(c))
@@ -1273,7 +1273,7 @@ namespace Meltavik
                 Bordered(tr, active ? new Color(tc.r, tc.g, tc.b, 0.85f) : new Color(0.20f, 0.27f, 0.33f, 0.8f), active ? 2f : 1f);
                 GUIStyle nm = Clone(_label, TextAnchor.MiddleLeft);
                 nm.fontSize = Mathf.RoundToInt(14f * k);
-                nm.normal.textColor = active ? Color.Lerp(UnityEngine.Color.white, tc, 0.35f) : hov ? Text : Dim;
+                nm.normal.textColor = active ? Color.Lerp(Color.white, tc, 0.35f) : hov ? Text : Dim;
                 GUI.Label(new Rect(tr.x + 16f * k, tr.y, tr.width - 90f * k, tr.height * 0.55f),
                     Meta.BranchNames[i], nm);
                 GUIStyle sub = Clone(_tiny, TextAnchor.LowerRight);
@@ -1327,17 +1327,17 @@ namespace Meltavik
 
             // A flat fill, then the idle or hot row wash over it.
             Fill(r, new Color(0.03f, 0.042f, 0.058f, 0.97f));
-            GUI.color = UnityEngine.Color.white;
+            GUI.color = Color.white;
             GUI.DrawTexture(new Rect(r.x + 1f, r.y + 1f, r.width - 2f, r.height - 2f),
-                hover & affordable ? _rowHotTex : _rowTex, ScaleMode.StretchToFill, true);
+                hover && affordable ? _rowHotTex : _rowTex, ScaleMode.StretchToFill, true);
             Color edge = owned ? new Color(accent.r, accent.g, accent.b, 0.45f)
                 : !unlocked ? new Color(0.22f, 0.28f, 0.34f, 0.7f)
                 : affordable ? new Color(accent.r, accent.g, accent.b, 0.65f)
                 : new Color(0.34f, 0.40f, 0.46f, 0.6f);
-            Bordered(r, hover & affordable ? UnityEngine.Color.white : edge, hover & affordable ? 2f : 1f);
+            Bordered(r, hover && affordable ? Color.white : edge, hover && affordable ? 2f : 1f);
             // The accent rail on the left edge.
             Fill(new Rect(r.x, r.y, 3f * k, r.height),
-                (owned | affordable)
+                (owned || affordable)
                     ? new Color(accent.r, accent.g, accent.b, owned ? 0.95f : 0.55f)
                     : new Color(0.30f, 0.36f, 0.42f, 0.35f));
 
@@ -1345,7 +1345,7 @@ namespace Meltavik
 
             // The glyph plate.
             Rect gly = new Rect(r.x + 20f * k, r.y + (r.height - 46f * k) * 0.5f, 52f * k, 46f * k);
-            Fill(gly, owned ? new Color(accent.r, accent.g, accent.b, 0.16f) : new UnityEngine.Color(1f, 1f, 1f, 0.04f));
+            Fill(gly, owned ? new Color(accent.r, accent.g, accent.b, 0.16f) : new Color(1f, 1f, 1f, 0.04f));
             Bordered(gly, new Color(accent.r, accent.g, accent.b, owned ? 0.70f : 0.30f), 1f);
             GUIStyle gs = Clone(_tiny, TextAnchor.MiddleCenter);
             gs.fontSize = Mathf.RoundToInt(10f * k);
@@ -1358,7 +1358,7 @@ namespace Meltavik
             // Name and description are measured and centred as a block in the row.
             GUIStyle ts = Clone(_label, TextAnchor.UpperLeft);
             ts.fontSize = Mathf.RoundToInt(17f * k);
-            ts.normal.textColor = owned ? Color.Lerp(UnityEngine.Color.white, accent, 0.2f)
+            ts.normal.textColor = owned ? Color.Lerp(Color.white, accent, 0.2f)
                 : unlocked ? Text : new Color(Text.r, Text.g, Text.b, 0.78f);
             float th = Measure(ts, node.Name, textW);
 
@@ -1407,7 +1407,7 @@ namespace Meltavik
                     node.Cost.ToString("N0") + " SALVAGE", cs);
                 GUIStyle go = Clone(_tiny, TextAnchor.MiddleRight);
                 go.fontSize = Mathf.RoundToInt(9f * k);
-                go.normal.textColor = hover ? UnityEngine.Color.white : new Color(accent.r, accent.g, accent.b, 0.9f);
+                go.normal.textColor = hover ? Color.white : new Color(accent.r, accent.g, accent.b, 0.9f);
                 go.font = _display != null ? _display : go.font;
                 DrawText(new Rect(rx, r.y + r.height - 34f * k, 230f * k, 18f * k),
                     hover ? "CLICK TO UNLOCK" : "UNLOCK", go);
@@ -1434,11 +1434,11 @@ namespace Meltavik
                 const string tag = "CAPSTONE";
                 GUIStyle cst = Clone(_tiny, TextAnchor.MiddleCenter);
                 cst.fontSize = Mathf.RoundToInt(9f * k);
-                cst.normal.textColor = new UnityEngine.Color(amberR, amberG, amberB, unlocked ? 0.95f : 0.60f);
+                cst.normal.textColor = new Color(amberR, amberG, amberB, unlocked ? 0.95f : 0.60f);
                 cst.font = _display != null ? _display : cst.font;
                 Rect cell = new Rect(tx, dr.yMax + 5f * k, 92f * k, 17f * k);
-                Fill(cell, new UnityEngine.Color(amberR, amberG, amberB, 0.10f));
-                Bordered(cell, new UnityEngine.Color(amberR, amberG, amberB, 0.55f), 1f);
+                Fill(cell, new Color(amberR, amberG, amberB, 0.10f));
+                Bordered(cell, new Color(amberR, amberG, amberB, 0.55f), 1f);
                 DrawText(cell, tag, cst);
             }
 
@@ -1540,7 +1540,7 @@ namespace Meltavik
                 bool hov = Hovering(r);
                 Fill(r, new Color(0.030f, 0.042f, 0.058f, 0.96f));
                 Bordered(r, hov
-                    ? UnityEngine.Color.white
+                    ? Color.white
                     : new Color(tint.r, tint.g, tint.b, 0.30f), hov ? 2f : 1f);
                 Fill(new Rect(r.x, r.y, 3f * k, r.height), new Color(tint.r, tint.g, tint.b, hov ? 0.95f : 0.7f));
 
@@ -1556,7 +1556,7 @@ namespace Meltavik
                     GUI.color = new Color(1f, 1f, 1f, 0.98f);
                     GUI.DrawTexture(new Rect(port.x + 1f, port.y + 1f, port.width - 2f, port.height - 2f),
                         portrait, ScaleMode.ScaleAndCrop, false);
-                    GUI.color = UnityEngine.Color.white;
+                    GUI.color = Color.white;
                 }
                 else
                 {
@@ -1572,7 +1572,7 @@ namespace Meltavik
                 float textW = r.xMax - tx - 14f * k;
                 GUIStyle tt = Clone(_label, TextAnchor.UpperLeft);
                 tt.fontSize = Mathf.RoundToInt(16f * k);
-                tt.normal.textColor = UnityEngine.Color.Lerp(UnityEngine.Color.white, tint, 0.18f);
+                tt.normal.textColor = Color.Lerp(Color.white, tint, 0.18f);
                 float th = Measure(tt, CodexEntries[i, 1], textW);
                 DrawText(new Rect(tx, r.y + 12f * k, textW, th), CodexEntries[i, 1], tt);
 
@@ -1679,7 +1679,7 @@ namespace Meltavik
 
                 Color rar = RarityColor(opt.Rarity);
                 Fill(card, hover ? new Color(0.085f, 0.135f, 0.185f, 0.98f) : new Color(0.055f, 0.075f, 0.11f, 0.97f));
-                Bordered(card, hover ? UnityEngine.Color.white : new Color(rar.r, rar.g, rar.b, pulse), hover ? 2.5f : 1f);
+                Bordered(card, hover ? Color.white : new Color(rar.r, rar.g, rar.b, pulse), hover ? 2.5f : 1f);
                 Fill(new Rect(card.x, card.y, card.width, 3f), hover ? rar : new Color(rar.r, rar.g, rar.b, 0.85f));
 
                 if (hover)
@@ -1699,7 +1699,7 @@ namespace Meltavik
                 GUIStyle ts = Clone(_label, TextAnchor.UpperLeft);
                 ts.fontSize = 18;
                 ts.wordWrap = true;
-                ts.normal.textColor = hover ? UnityEngine.Color.white : Text;
+                ts.normal.textColor = hover ? Color.white : Text;
 
                 float innerW = card.width - 28f;
                 float th = Measure(ts, opt.Title, innerW);
