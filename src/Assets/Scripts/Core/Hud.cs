@@ -457,7 +457,7 @@ namespace Meltavik
 
             Rect a = new Rect(22f, 22f, 300f, 76f);
             Fill(a, PanelCol);
-            Bordered(a, new Color(0.310f, 0.840f, 0.880f, 0.22f), 1f);
+            Bordered(a, new Color(Cyan.r, Cyan.g, Cyan.b, 0.22f), 1f);
             Lbl(new Rect(a.x + 14f, a.y + 9f, 260f, 16f), "HULL INTEGRITY", _tiny);
             float hp = p != null ? p.Hp / Mathf.Max(1f, p.MaxHp) : 0f;
             Bar(new Rect(a.x + 14f, a.y + 30f, 272f, 13f), hp, hp > 0.35f ? Cyan : Red);
@@ -477,7 +477,7 @@ namespace Meltavik
             // long you have stayed.
             Rect t = new Rect((_vw - 320f) * 0.5f, 22f, 320f, 76f);
             Fill(t, PanelCol);
-            Bordered(t, new Color(0.69f, 0.55f, 1f, 0.22f), 1f);
+            Bordered(t, new Color(Violet.r, Violet.g, Violet.b, 0.22f), 1f);
             Lbl(new Rect(t.x + 14f, t.y + 9f, 140f, 16f), "RUN TIME", _tiny);
             Lbl(new Rect(t.x + 14f, t.y + 26f, 140f, 34f), Clock(rm.RunTime), _big);
 
@@ -485,13 +485,13 @@ namespace Meltavik
             Color chaosCol = rm.WardenSpawned ? Violet : spiking ? Amber : Violet;
             Lbl(new Rect(t.x + 158f, t.y + 9f, 150f, 16f), rm.WardenSpawned ? "BREACH: LIVE" : "CHAOS", _tiny);
             Bar(new Rect(t.x + 158f, t.y + 34f, 148f, 11f),
-                rm.WardenSpawned ? 1f : rm.Chaos / 80f, chaosCol);
+                rm.WardenSpawned ? 1f : rm.Chaos / RunManager.Breach, chaosCol);
             Lbl(new Rect(t.x + 158f, t.y + 47f, 148f, 18f),
-                rm.WardenSpawned ? "WARDEN HUNTING" : Mathf.CeilToInt(rm.Chaos) + " / " + Mathf.RoundToInt(80f), _tiny);
+                rm.WardenSpawned ? "WARDEN HUNTING" : Mathf.CeilToInt(rm.Chaos) + " / " + Mathf.RoundToInt(RunManager.Breach), _tiny);
 
             Rect s = new Rect(_vw - 274f - 22f, 22f, 274f, 76f);
             Fill(s, PanelCol);
-            Bordered(s, new Color(1f, 0.810f, 0.360f, 0.25f), 1f);
+            Bordered(s, new Color(Amber.r, Amber.g, Amber.b, 0.25f), 1f);
             Lbl(new Rect(s.x + 14f, s.y + 9f, 240f, 16f), "SALVAGE CARRIED", _tiny);
             Lbl(new Rect(s.x + 14f, s.y + 24f, 240f, 40f), Economy.Format(rm.SalvageCarried), _big);
             // The consequence of the carried number.
@@ -558,7 +558,7 @@ namespace Meltavik
             float w = 250f;
             Rect a = new Rect(22f, _vh - 84f, w, 62f);
             Fill(a, PanelCol);
-            Bordered(a, new Color(0.310f, 0.840f, 0.880f, 0.20f), 1f);
+            Bordered(a, new Color(Cyan.r, Cyan.g, Cyan.b, 0.20f), 1f);
             Lbl(new Rect(a.x + 12f, a.y + 8f, 120f, 16f), "AUGMENT LV " + rm.Level, _tiny);
             Lbl(new Rect(a.x + 140f, a.y + 8f, 100f, 16f), rm.ChosenUpgrades + " INSTALLED", _tiny);
             Bar(new Rect(a.x + 12f, a.y + 28f, w - 24f, 10f), rm.XpNext > 0f ? rm.Xp / rm.XpNext : 0f, Cyan);
@@ -600,7 +600,7 @@ namespace Meltavik
             if (ex.Progress > 0.001f)
             {
                 Fill(a, PanelCol);
-                Bordered(a, new Color(0.310f, 0.840f, 0.880f, 0.85f), 2f);
+                Bordered(a, new Color(Cyan.r, Cyan.g, Cyan.b, 0.85f), 2f);
                 Lbl(new Rect(a.x, a.y + 10f, w, 18f), "EXTRACTING", _tinyC);
                 Bar(new Rect(a.x + 24f, a.y + 34f, w - 48f, 16f), ex.Progress, Cyan);
                 Lbl(new Rect(a.x, a.y + 54f, w, 16f),
@@ -611,7 +611,7 @@ namespace Meltavik
                 if (ex.WindowOpen)
                 {
                     Fill(a, new Color(0.031f, 0.102f, 0.122f, 0.92f));
-                    Bordered(a, new Color(0.310f, 0.840f, 0.880f, 0.75f), 2f);
+                    Bordered(a, new Color(Cyan.r, Cyan.g, Cyan.b, 0.75f), 2f);
                     Lbl(new Rect(a.x, a.y + 16f, w, 24f), "HOLD  [E]  TO  EXTRACT", _midC);
                     Lbl(new Rect(a.x, a.y + 44f, w, 18f),
                         "BANK " + Economy.Format(rm.SalvageCarried) + " SALVAGE — OR WALK AWAY RICHER", _tinyC);
@@ -727,7 +727,7 @@ namespace Meltavik
                 case Rarity.Common:
                     return new Color(0.660f, 0.740f, 0.820f);
                 case Rarity.Rare:
-                    return new Color(0.310f, 0.840f, 0.880f);
+                    return Cyan;
                 default:
                     return new Color(0.860f, 0.620f, 1.000f);
             }
@@ -750,7 +750,7 @@ namespace Meltavik
         {
             bool hover = Hovering(r);
             Fill(r, hover ? new Color(0.09f, 0.20f, 0.23f, 0.95f) : new Color(0.03f, 0.06f, 0.08f, 0.78f));
-            Bordered(r, hover ? Cyan : new Color(0.31f, 0.84f, 0.88f, 0.45f), hover ? 2.5f : 1f);
+            Bordered(r, hover ? Cyan : new Color(Cyan.r, Cyan.g, Cyan.b, 0.45f), hover ? 2.5f : 1f);
             GUIStyle ss = Clone(_midC, TextAnchor.MiddleCenter);
             // An idle control pulses rather than sitting at full brightness.
             float pulse = hover ? 1f : 0.55f + Mathf.Sin(Time.unscaledTime * 3.4f) * 0.30f;
@@ -1117,7 +1117,7 @@ namespace Meltavik
                 num.font = _display != null ? _display : num.font;
                 string figure = i == 1
                     ? Meta.OwnedCount() + " TIERS"
-                    : i == 0 ? Meta.OwnedCount() + " / " + (Meta.Branches.Length * 4)
+                    : i == 0 ? Meta.OwnedCount() + " / " + (Meta.Branches.Length * Meta.TierCount)
                     : "6 CONTACTS";
                 DrawText(new Rect(c.x + 20f * k, c.y + 18f * k, c.width - 40f * k, 16f * k),
                     figure, num);
@@ -1166,7 +1166,7 @@ namespace Meltavik
             st.normal.textColor = Dim;
             st.font = _display != null ? _display : st.font;
             DrawText(g.Stats,
-                "RUNS " + Meta.Runs + "   ·   BEST HAUL " + Meta.Best.ToString("N0") + "   ·   TIERS OWNED " + Meta.OwnedCount() + " / " + (Meta.Branches.Length * 4), st);
+                "RUNS " + Meta.Runs + "   ·   BEST HAUL " + Meta.Best.ToString("N0") + "   ·   TIERS OWNED " + Meta.OwnedCount() + " / " + (Meta.Branches.Length * Meta.TierCount), st);
 
             // Between the stats above and the deploy action below.
             DrawLeaderboardStrip(new Rect(g.Stats.x, g.Stats.y + 50f * k, g.Stats.width, 96f * k), k);
@@ -1281,7 +1281,7 @@ namespace Meltavik
                 sub.normal.textColor = active ? tc : Dim;
                 sub.font = _display != null ? _display : sub.font;
                 GUI.Label(new Rect(tr.x + 16f * k, tr.y + tr.height * 0.5f, tr.width - 32f * k, tr.height * 0.42f),
-                    Meta.OwnedTier(Meta.Branches[i]) + " / " + 4, sub);
+                    Meta.OwnedTier(Meta.Branches[i]) + " / " + Meta.TierCount, sub);
                 if (Clicked(tr))
                 {
                     if (Event.current != null)
@@ -1293,7 +1293,7 @@ namespace Meltavik
                 }
             }
 
-            for (int tier = 1; tier <= 4; tier++)
+            for (int tier = 1; tier <= Meta.TierCount; tier++)
             {
                 DrawTierRow(g.Row[tier - 1], branch, tier, accent, k, rm);
             }
@@ -1304,7 +1304,7 @@ namespace Meltavik
             st.fontSize = Mathf.RoundToInt(11f * k);
             st.normal.textColor = Dim;
             st.font = _display != null ? _display : st.font;
-            DrawText(g.Progress, owned + " OF " + 4 + " " + Meta.BranchNames[_forgeTab] +
+            DrawText(g.Progress, owned + " OF " + Meta.TierCount + " " + Meta.BranchNames[_forgeTab] +
                 " TIERS   ·   " + Meta.OwnedCount() + " OF 12 OVERALL", st);
 
             GUIStyle cap = Clone(_tiny, TextAnchor.UpperLeft);
@@ -1475,11 +1475,11 @@ namespace Meltavik
                 Fill(card, new Color(0.030f, 0.042f, 0.058f, 0.95f));
                 Bordered(card, new Color(accent.r, accent.g, accent.b, 0.3f), 1f);
                 Kicker(new Rect(card.x + 16f * k, card.y + 14f * k, card.width - 32f * k, 16f * k),
-                    Meta.BranchNames[i] + "  " + owned + "/" + 4, accent, k);
+                    Meta.BranchNames[i] + "  " + owned + "/" + Meta.TierCount, accent, k);
 
                 // Tiers are packed top-down and stop at what will actually fit.
                 float ty = card.y + 44f * k;
-                for (int tier = 1; tier <= 4; tier++)
+                for (int tier = 1; tier <= Meta.TierCount; tier++)
                 {
                     TreeNode node = Meta.Node(b, tier);
                     bool bought = Meta.Owned(b, tier);
@@ -1685,7 +1685,7 @@ namespace Meltavik
                 if (hover)
                 {
                     // A bottom-anchored wash on the card under the cursor.
-                    Fill(new Rect(card.x, card.y + card.height - 26f, card.width, 26f), new Color(0.310f, 0.840f, 0.880f, 0.16f));
+                    Fill(new Rect(card.x, card.y + card.height - 26f, card.width, 26f), new Color(Cyan.r, Cyan.g, Cyan.b, 0.16f));
                 }
 
                 DrawText(new Rect(card.x + 14f, card.y + 14f, 60f, 22f), "[" + (i + 1) + "]", _mid);
