@@ -124,7 +124,7 @@ namespace Meltavik
             Vector3 worstSlot = Vector3.zero;
             Vector3 worstTrack = Vector3.zero;
             int eligible = 0;
-            int step = Mathf.Max(1, 3);
+            int step = 3;
             for (int j = 0; j < 36; j += step)
             {
                 for (int i = 0; i < 36; i += step)
@@ -149,7 +149,7 @@ namespace Meltavik
                     }
                 }
             }
-            if (worstGap < 7f)
+            if (worstGap < SpawnSafeRadius)
             {
                 Trace.Log(tag + "FAIL a spawn cell sits " + worstGap.ToString("0.00") + " m from the player at " + worstSlot.x.ToString("0.0") + "," + worstSlot.z.ToString("0.0") + " while the player stands at " + worstTrack.x.ToString("0.0") + "," + worstTrack.z.ToString("0.0") + " (eligible=" + eligible + ")");
                 fails++;
@@ -171,9 +171,9 @@ namespace Meltavik
                     worstPick = Mathf.Min(worstPick, Flat(pick, track));
                 }
             }
-            if (worstPick < 7f)
+            if (worstPick < SpawnSafeRadius)
             {
-                Trace.Log(tag + "FAIL PickSpawn returned a point " + worstPick.ToString("0.00") + " m from the player (picks=" + picks + ", needs " + 7f.ToString("0.0") + " m)");
+                Trace.Log(tag + "FAIL PickSpawn returned a point " + worstPick.ToString("0.00") + " m from the player (picks=" + picks + ", needs " + SpawnSafeRadius.ToString("0.0") + " m)");
                 fails++;
             }
 
@@ -199,7 +199,7 @@ namespace Meltavik
             float[] offsets = { 0f, 1f, 3f, 5f, 6.9f };
             int guarded = 0;
             int considered = 0;
-            int pushStep = Mathf.Max(1, 4);
+            int pushStep = 4;
             float closestKept = float.MaxValue;
             for (int j = 0; j < 36; j += pushStep)
             {
@@ -252,7 +252,7 @@ namespace Meltavik
             //    summon slot it picks must clear the Warden by the radius.
             int rung = 0;
             int rungChecked = 0;
-            int rungStep = Mathf.Max(1, 4);
+            int rungStep = 4;
             for (int j = 0; j < 36; j += rungStep)
             {
                 for (int i = 0; i < 36; i += rungStep)
@@ -298,7 +298,7 @@ namespace Meltavik
             float maxGap = 0f;
             double gapSum = 0d;
             int gapCount = 0;
-            int shapeStep = Mathf.Max(1, 6);
+            int shapeStep = 6;
             Random.State savedRandom = Random.state;
             Random.InitState(24301 + layout);
             for (int j = 0; j < 36; j += shapeStep)
@@ -318,7 +318,7 @@ namespace Meltavik
                         float bandMin = 20.99f;
                         if (dist >= bandMin && dist <= 30.01f) inBand++;
                         if (dist >= bandMin && dist <= 42.01f) inWide++;
-                        if (dist + 0.01f < 7f || !g.WalkableAt(pick)) unsafePicks++;
+                        if (dist + 0.01f < SpawnSafeRadius || !g.WalkableAt(pick)) unsafePicks++;
                         Vector2Int cell = g.CellOf(pick);
                         if (g.WalkableNeighbours(cell.x, cell.y) < 3) wallHugs++;
                         if (g.LineOfSight(pick, track)) visible++;
@@ -347,18 +347,18 @@ namespace Meltavik
             }
             if (wallHugs > 0)
             {
-                Trace.Log(tag + "FAIL spawn-shape left " + wallHugs + "/" + shapePicks + " picks with fewer than " + 3 + " walkable neighbours (wall hugging)");
+                Trace.Log(tag + "FAIL spawn-shape left " + wallHugs + "/" + shapePicks + " picks with fewer than 3 walkable neighbours (wall hugging)");
                 fails++;
             }
             if (inBand * 10 < shapePicks * 6)
             {
-                Trace.Log(tag + "FAIL spawn-shape only " + inBand + "/" + shapePicks + " picks landed in the " + 22f.ToString("0") + "-" + 30f.ToString("0") + " m band");
+                Trace.Log(tag + "FAIL spawn-shape only " + inBand + "/" + shapePicks + " picks landed in the 22-30 m band");
                 fails++;
             }
             int widePercent = 70;
             if (inWide * 100 < shapePicks * widePercent)
             {
-                Trace.Log(tag + "FAIL spawn-shape only " + inWide + "/" + shapePicks + " picks landed within " + 42f.ToString("0") + " m of the player (need " + widePercent + "%)");
+                Trace.Log(tag + "FAIL spawn-shape only " + inWide + "/" + shapePicks + " picks landed within 42 m of the player (need " + widePercent + "%)");
                 fails++;
             }
             if (avgGap > Mathf.PI)

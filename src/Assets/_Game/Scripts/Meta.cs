@@ -11,7 +11,7 @@ namespace Meltavik
         public string Desc;
         public string Glyph;
         public int Cost;
-        public bool Capstone { get { return Tier == 4; } }
+        public bool Capstone { get { return Tier == Meta.TierCount; } }
     }
 
     // Salvage is the only meta currency and it is spent ONCE. The tree is the single sink
@@ -113,7 +113,7 @@ namespace Meltavik
             return true;
         }
 
-        public static bool HasCapstone(Branch b) { return Owned(b, 4); }
+        public static bool HasCapstone(Branch b) { return Owned(b, TierCount); }
 
         public static int OwnedCount()
         {
