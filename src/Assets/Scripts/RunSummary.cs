@@ -173,12 +173,8 @@ namespace Meltavik
                 GUI.Label(g.Badge, "NEW BEST RUN", b);
             }
 
-            string[] statName;
-            string[] statText;
-            Color[] statColor;
-
-            statName = new[] { "TIME SURVIVED", "SWARM DESTROYED", "AUGMENT LEVEL", "PEAK CHAOS / BREACH", extracted ? "SALVAGE BANKED" : "SALVAGE SAVED", "RUN TOTAL", "BEST RUN", "RUNS" };
-            statText = new[]
+            string[] statName = new[] { "TIME SURVIVED", "SWARM DESTROYED", "AUGMENT LEVEL", "PEAK CHAOS / BREACH", extracted ? "SALVAGE BANKED" : "SALVAGE SAVED", "RUN TOTAL", "BEST RUN", "RUNS" };
+            string[] statText = new[]
             {
                 Clock(rm.FinalTime),
                 rm.FinalKills.ToString(),
@@ -189,7 +185,7 @@ namespace Meltavik
                 Economy.Format(Mathf.Max(rm.BestRunSalvage, Economy.Credits(rm.FinalSalvage))),
                 rm.Runs.ToString()
             };
-            statColor = new[]
+            Color[] statColor = new[]
             {
                 VfUi.Text, VfUi.Text, VfUi.Text, VfUi.Violet,
                 extracted ? VfUi.Amber : new Color(VfUi.Amber.r, VfUi.Amber.g, VfUi.Amber.b, 0.6f),
@@ -288,20 +284,17 @@ namespace Meltavik
             note.normal.textColor = error ? VfUi.Amber : new Color(VfUi.Dim.r, VfUi.Dim.g, VfUi.Dim.b, 0.9f);
             string noteText;
             if (!extracted) noteText = "nothing here is banked, so nothing is posted";
-            else if (_nameDraft.Length < 3) noteText = "a name of " + 3 + " to " + 16 + " characters";
+            else if (_nameDraft.Length < 3) noteText = "a name of 3 to 16 characters";
             else if (!string.IsNullOrEmpty(Leaderboard.PostNote)) noteText = Leaderboard.PostNote;
             else noteText = "your name is only sent if you post";
             GUI.Label(g.LeaderNote, noteText, note);
 
             // Redeploy and the forge both close this panel and restart the run.
-            bool redeploy = VfUi.Button(g.Redeploy, "REDEPLOY", true);
-            if (redeploy) { RunManager.AutoDeploy = true; Hide(); rm.Restart(); return; }
+            if (VfUi.Button(g.Redeploy, "REDEPLOY", true)) { RunManager.AutoDeploy = true; Hide(); rm.Restart(); return; }
 
-            bool forge = VfUi.Button(g.Forge, "OPEN THE FORGE", false);
-            if (forge) { RunManager.AutoDeploy = false; Hide(); rm.Restart(); return; }
+            if (VfUi.Button(g.Forge, "OPEN THE FORGE", false)) { RunManager.AutoDeploy = false; Hide(); rm.Restart(); return; }
 
-            bool report = VfUi.Button(g.Report, "REPORT THIS RUN", false);
-            if (report) FeedbackPanel.OpenPanel();
+            if (VfUi.Button(g.Report, "REPORT THIS RUN", false)) FeedbackPanel.OpenPanel();
 
             GUIStyle foot = VfUi.Clone(_footer, TextAnchor.MiddleCenter);
             foot.fontSize = Mathf.RoundToInt(11 * s);
