@@ -27,7 +27,7 @@ namespace Meltavik
             PrimitiveType.Cube, PrimitiveType.Cube, PrimitiveType.Sphere, PrimitiveType.Sphere, PrimitiveType.Cylinder, PrimitiveType.Cube
         };
         // one body material a kind, made on first use and shared by all its foes
-        static readonly Material[] Mats = new Material[6];
+        static readonly Material[] Mats = new Material[Tint.Length];
 
         public Kind kind;
         public float Hp, Radius;
